@@ -1,0 +1,1 @@
+<%@ Page Language="C#" CodeFile="home.exportreport.aspx.cs" Inherits="home_exportReport" ValidateRequest="false" %>

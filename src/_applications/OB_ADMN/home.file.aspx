@@ -1,0 +1,1 @@
+<%@ Page Language="C#" CodeFile="home.file.aspx.cs" Inherits="home_file" %>
