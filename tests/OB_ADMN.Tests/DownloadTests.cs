@@ -27,6 +27,7 @@ public class DownloadTests(SiteFixture site)
         Assert.Equal("b.txt", response.Content.Headers.ContentDisposition.FileName);
 
         Assert.Empty(await client.GetByteArrayAsync("home.file.aspx?Path=../../web.config"));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("home.file.aspx?Path=none.txt")).StatusCode);
     }
 
     [Fact]
@@ -40,6 +41,9 @@ public class DownloadTests(SiteFixture site)
         Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
         Assert.Equal("bytes 2-5/13", response.Content.Headers.ContentRange!.ToString());
         Assert.Equal("2345", await response.Content.ReadAsStringAsync());
+
+        request = new HttpRequestMessage(HttpMethod.Get, request.RequestUri) { Headers = { Range = new RangeHeaderValue(null, 3) } };
+        Assert.Equal("abc", await (await client.SendAsync(request)).Content.ReadAsStringAsync());
 
         response = await client.GetAsync("home.file.aspx?Path=a.txt&IsRangeDownload=Yes");
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
@@ -66,6 +70,6 @@ public class DownloadTests(SiteFixture site)
         var client = await site.Client(1);
         Assert.Equal("0123456789abc", await client.GetStringAsync("home.file.aspx?DownloadTypeID=closed"));
         Assert.Equal("http://example.com/page", (await client.GetAsync("home.file.aspx?DownloadTypeID=away")).Headers.Location!.OriginalString);
-        Assert.Empty(await client.GetByteArrayAsync("home.file.aspx?DownloadTypeID=unknown"));
+        Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync("home.file.aspx?DownloadTypeID=unknown")).StatusCode);
     }
 }

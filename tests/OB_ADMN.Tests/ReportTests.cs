@@ -15,9 +15,6 @@ public class ReportTests(SiteFixture site)
         return await (await client.PostAsync("home.exportreport.aspx", report)).Content.ReadAsStringAsync();
     }
 
-    /// <summary>
-    /// Exports the rows and downloads the export from its ExportPath
-    /// </summary>
     private static async Task<string> Export(HttpClient client, string data, bool isPrint)
     {
         string answer = await Post(client, data, isPrint ? "Yes" : "");

@@ -16,9 +16,6 @@ public class UploadTests(SiteFixture site)
 
     private string UploadsDir => Path.Combine(site.FilesDir, "uploads");
 
-    /// <summary>
-    /// Posts the control's page back: its hidden fields, the submit button and the file, if any
-    /// </summary>
     private static async Task<string> PostToControl(HttpClient client, string url, string html, string? fileName, byte[]? content)
     {
         var form = new MultipartFormDataContent { { new StringContent("Upload"), "ctl00$cphMain$clSubmit" } };
@@ -65,7 +62,7 @@ public class UploadTests(SiteFixture site)
 
         Assert.Contains("ParentAddUserError(\"Please specify the file to upload.\", false);", await PostToControl(client, ControlURL, html, null, null));
         Assert.Contains("ParentAddUserError(\"The uploaded file is not allowed. File must be one of the following types: .png, .txt\", true);",
-                        await PostToControl(client, ControlURL, html, "pic.gif", SiteFixture.Png));
+                        await PostToControl(client, ControlURL.Replace("txt", "txt|exe"), html, "x.exe", SiteFixture.Png));
         Assert.Contains("ParentAddUserError(\"File cannot exceed the maximum size limit of 1 MB.\", false);",
                         await PostToControl(client, ControlURL.Replace("FileExts", "MaxUploadSize=1024&FileExts"), html, "big.png", SiteFixture.Png.Concat(new byte[1100 * 1024]).ToArray()));
         Assert.Contains("ParentAddUserError(\"The content of the file is not a valid \\'.png\\' file. File must be one of the following types: .png, .txt\", false);",
@@ -78,7 +75,9 @@ public class UploadTests(SiteFixture site)
     [Fact]
     public async Task UploadControl_DefaultUpload_ShowsItsLink()
     {
-        string html = await (await site.Client(1)).GetStringAsync(ControlURL + "&DefaultUploadURL=http%253A%252F%252Fhost%252Ff.png&DefaultUploadFileOriginalName=f.png&DefaultUploadFileName=f.png");
+        var client = await site.Client(1);
+        string html = await client.GetStringAsync(ControlURL + "&DefaultUploadURL=http%253A%252F%252Fhost%252Ff.png&DefaultUploadFileOriginalName=f.png&DefaultUploadFileName=f.png");
+        Assert.DoesNotContain("javascript:", await client.GetStringAsync(ControlURL + "&DefaultUploadURL=javascript%253Ax()"));
 
         Assert.Matches("<a id=\"[^\"]*lnkUploadedFile\" [^>]*href=\"http://host/f.png\"", html);
         Assert.Contains("title=\"File: &#39;f.png&#39;\"", html);
@@ -104,7 +103,7 @@ public class UploadTests(SiteFixture site)
         Assert.Contains("callFunction(3, null, \"The uploaded file is not allowed. File must be one of the following types: .jpg, .jpeg, .png, .gif, .bmp\");",
                         await post(EditorURL, EditorUpload("doc.pdf", "%PDF-1.4"u8.ToArray())));
         Assert.Contains("callFunction(3, null, \"The content of the file is not a valid \\'.png\\' file.", await post(EditorURL, EditorUpload("text.png", "text"u8.ToArray())));
-        Assert.Contains("callFunction(3, null, \"Please specify the file to upload.\");", await post(EditorURL, new MultipartFormDataContent { { new StringContent("1"), "other" } }));
+        Assert.Contains("callFunction(0, null, \"Please specify the file to upload.\");", await post(EditorURL.Replace("=3", "=3;x()"), new MultipartFormDataContent { { new StringContent("1"), "other" } }));
 
         await post("Home.aspx", EditorUpload("pic.png", SiteFixture.Png));
         string log = File.ReadAllText(Path.Combine(site.SiteDir, "App_Data", "OB_ADMN.log"));

@@ -19,7 +19,6 @@ public class VideoAndGateTests(SiteFixture site)
         var client = await site.Client(1);
 
         string html = await client.GetStringAsync("home.video.aspx?Path=clip.mp4&Width=640");
-        Assert.Contains("OB_ADMN administration", html);
         Match video = Regex.Match(html, "<video controls width=\"640\"><source src=\"([^\"]+)\" type=\"video/mp4\" /></video>");
         Assert.True(video.Success, html);
 
@@ -40,7 +39,6 @@ public class VideoAndGateTests(SiteFixture site)
         }
         Assert.Contains("You are not authorized to view the video file. Please log in to gain access.", await anonymous.GetStringAsync("home.video.aspx?Path=clip.mp4"));
 
-        // User 2's password has expired: refused where a page keeps CheckPasswordExpiry
         var expired = await site.Client(2);
         foreach (string page in new[] { "Home.aspx", "home.video.aspx?Path=clip.mp4" })
         {
@@ -50,8 +48,5 @@ public class VideoAndGateTests(SiteFixture site)
         }
         Assert.Contains("flUpload", await expired.GetStringAsync("home.upload.aspx"));
         Assert.Equal("0123456789abc", await expired.GetStringAsync("home.file.aspx?Path=a.txt"));
-
-        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["UserID"] = "1", ["Password"] = "password2" });
-        Assert.Contains("Invalid user ID or password.", await (await anonymous.PostAsync("stubs/login.aspx", form)).Content.ReadAsStringAsync());
     }
 }

@@ -251,7 +251,7 @@ public partial class home_editor : BasePage
         {
             // Error - result is the message to display to the user
             strJS = string.Format("window.parent.CKEDITOR.tools.callFunction({0}, null, \"{1}\");",
-                              this.EditorFunctionReference,
+                              CLibraryUtils.ForceLng(this.EditorFunctionReference, 0),
                               CUtils.JSEncodeV2(result));
             this.ScriptExecute("upload_complete",
                                strJS, true);
@@ -260,7 +260,7 @@ public partial class home_editor : BasePage
         {
             // Success
             strJS = string.Format("window.parent.CKEDITOR.tools.callFunction({0}, \"{1}\");",
-                                  this.EditorFunctionReference,
+                                  CLibraryUtils.ForceLng(this.EditorFunctionReference, 0),
                                   CUtils.JSEncodeV2(result));
             this.ScriptExecute("upload_complete",
                                strJS, true);

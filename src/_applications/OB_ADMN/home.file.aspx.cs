@@ -182,6 +182,9 @@ public partial class home_file : BasePage
         }
         catch (Exception ex)
         {
+            CUtils.Log(ex);
+            Response.ClearHeaders();
+            Response.StatusCode = (ex is FileNotFoundException) ? 404 : 500;
         }
     }
 }

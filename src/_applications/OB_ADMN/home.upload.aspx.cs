@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 using Welravia.Library.Utils;
 using Welravia.Web.Utils;
@@ -32,7 +33,10 @@ public partial class home_upload : BasePage
     {
         get
         {
-            return CUtils.URLDecode(Request.QueryString["DefaultUploadURL"]);
+            string _url = CLibraryUtils.ForceString(CUtils.URLDecode(Request.QueryString["DefaultUploadURL"]));
+
+            // Only a web address becomes the link
+            return Regex.IsMatch(_url, "^https?://", RegexOptions.IgnoreCase) ? _url : "";
         }
     }
 
@@ -96,7 +100,11 @@ public partial class home_upload : BasePage
                     }
                     _fileExt.MIME = CUtils.GetMimeType(_fileExt.FileExt);
 
-                    m_fileExts.Add(_fileExt);
+                    // Only the types whose content the server checks
+                    if (CSecurity.IsCheckedFileExt(_fileExt.FileExt))
+                    {
+                        m_fileExts.Add(_fileExt);
+                    }
                 }
             }
 

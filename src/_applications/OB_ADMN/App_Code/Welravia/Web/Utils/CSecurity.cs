@@ -15,7 +15,7 @@ namespace Welravia.Web.Utils
         private const string m_signatureZip = "504B0304";
 
         /// <summary>
-        /// First bytes (hex) of each file type; types without one are checked for text (no NUL byte) or not at all
+        /// First bytes (hex) of each file type; .txt and .csv are checked for text (no NUL byte) instead
         /// </summary>
         private static readonly Dictionary<string, string> m_signatures = new Dictionary<string, string>
         {
@@ -23,6 +23,13 @@ namespace Welravia.Web.Utils
             { ".doc", m_signatureOLE }, { ".xls", m_signatureOLE }, { ".ppt", m_signatureOLE },
             { ".docx", m_signatureZip }, { ".xlsx", m_signatureZip }, { ".xlsm", m_signatureZip }, { ".pptx", m_signatureZip }
         };
+
+        public static bool IsCheckedFileExt(string fileExt)
+        {
+            string _fileExt = fileExt.ToLowerInvariant();
+
+            return m_signatures.ContainsKey(_fileExt) || _fileExt == ".txt" || _fileExt == ".csv";
+        }
 
         /// <summary>
         /// Validates that the file is as advertised and is safe to upload
