@@ -5,7 +5,7 @@ using Xunit;
 namespace OB_ADMN.Tests;
 
 /// <summary>
-/// Job 1: download a project file through home.file.aspx
+/// Download a project file through home.file.aspx
 /// </summary>
 [Collection("site")]
 public class DownloadTests(SiteFixture site)

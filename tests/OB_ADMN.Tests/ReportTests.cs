@@ -4,7 +4,7 @@ using Xunit;
 namespace OB_ADMN.Tests;
 
 /// <summary>
-/// Job 4: export a report through home.exportreport.aspx
+/// Export a report through home.exportreport.aspx
 /// </summary>
 [Collection("site")]
 public class ReportTests(SiteFixture site)

@@ -6,7 +6,7 @@ using Xunit;
 namespace OB_ADMN.Tests;
 
 /// <summary>
-/// Jobs 2 and 3: the upload control (home.upload.aspx) and the CKEditor upload (Home.aspx)
+/// The upload control (home.upload.aspx) and the CKEditor upload (Home.aspx)
 /// </summary>
 [Collection("site")]
 public class UploadTests(SiteFixture site)

@@ -6,7 +6,7 @@ using Xunit;
 namespace OB_ADMN.Tests;
 
 /// <summary>
-/// Job 5: show a video (home.video.aspx); job 6: the sign-in gate of every page
+/// Show a video (home.video.aspx); the sign-in gate of every page
 /// </summary>
 [Collection("site")]
 public class VideoAndGateTests(SiteFixture site)
