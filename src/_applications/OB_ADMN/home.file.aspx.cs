@@ -115,7 +115,7 @@ public partial class home_file : BasePage
                         }
                     }
 
-                    strFilePath = string.Format(@"{0}{1}", CAppManager.ProjectFilePathBase, _constructedPath.TrimStart(System.IO.Path.DirectorySeparatorChar));
+                    strFilePath = string.Format(@"{0}{1}", CAppManager.ProjectFilePathBase, _constructedPath.TrimStart(Path.DirectorySeparatorChar));
 
                     if (!Path.GetFullPath(strFilePath).StartsWith(Path.GetFullPath(CAppManager.ProjectFilePathBase), StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -171,7 +171,7 @@ public partial class home_file : BasePage
                     CUtils.PrepareResponseForExport(
                         Response,
                         strExportFileName,
-                        System.IO.Path.GetExtension(strFilePath), true, this.IsAttachment == enCETriState.Yes);
+                        Path.GetExtension(strFilePath), true, this.IsAttachment == enCETriState.Yes);
                     Response.TransmitFile(strFilePath);
                 }
                 else
