@@ -228,10 +228,10 @@ public partial class home_upload : BasePage
             bool _isMatch = false;
 
 
-            foreach (CFileExtDetail _fileExt2 in this.FileExts)
+            foreach (CFileExtDetail _allowedFileExt in this.FileExts)
             {
-                if (_fileExt2.FileExt.Equals(_fileExt, StringComparison.InvariantCultureIgnoreCase)
-                        && _fileExt2.MIME.Equals(_mime, StringComparison.InvariantCulture)
+                if (_allowedFileExt.FileExt.Equals(_fileExt, StringComparison.InvariantCultureIgnoreCase)
+                        && _allowedFileExt.MIME.Equals(_mime, StringComparison.InvariantCulture)
                    )
                 {
                     _isMatch = true;
