@@ -76,7 +76,7 @@ public partial class home_upload : BasePage
     {
         get
         {
-            return string.Format("{0} MB", Math.Round(this.MaxUploadSize / (decimal)(1024), 2));
+            return string.Format("{0} MB", Math.Round(this.MaxUploadSize / 1024m, 2));
         }
     }
 
@@ -250,7 +250,7 @@ public partial class home_upload : BasePage
                     throw new Exception("File upload is not configured for any supported file types.");
                 }
             }
-            else if (this.PostedFile.ContentLength / (double)1024 > this.MaxUploadSize)
+            else if (this.PostedFile.ContentLength / 1024.0 > this.MaxUploadSize)
             {
                 throw new Exception("File cannot exceed the maximum size limit of " + this.MaxSizeFormatted + ".");
             }
