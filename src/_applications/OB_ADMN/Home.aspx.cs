@@ -194,7 +194,6 @@ public partial class home_editor : BasePage
 
     private string processFileUpload()
     {
-        string strFileURL = null;
         string strFileName = this.UploadFile.FileName;
         string _fileExt = Path.GetExtension(strFileName);
 
@@ -225,9 +224,7 @@ public partial class home_editor : BasePage
             strFullFilePath = strFullFilePath.Substring(CAppManager.ProjectFilePathBase.Length);
         }
 
-        strFileURL = CUtils.GetAbsoluteURL(this.ConstructDownloadFileURL(strFullFilePath, strFileName));
-
-        return strFileURL;
+        return CUtils.GetAbsoluteURL(this.ConstructDownloadFileURL(strFullFilePath, strFileName));
     }
     /// <summary>
     /// Return the success upload result

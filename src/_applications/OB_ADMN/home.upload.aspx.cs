@@ -285,13 +285,9 @@ public partial class home_upload : BasePage
         string strFileName = this.PostedFile.FileName;
 
         // Save to the temp upload file path
-        string strNewChildFileName = "";
-
-        Guid _guidVal = Guid.NewGuid();
-
-        strNewChildFileName = string.Format(@"{0}{1}",
-                                            _guidVal.ToString(),
-                                            Path.GetExtension(strFileName));
+        string strNewChildFileName = string.Format(@"{0}{1}",
+                                                   Guid.NewGuid().ToString(),
+                                                   Path.GetExtension(strFileName));
 
         string strPath = this.BaseUploadFilePath;
 
@@ -325,7 +321,6 @@ public partial class home_upload : BasePage
         // Set reference to new upload
         hdLastUploadFilePath.Value = strFullFilePath;
 
-        strFileURL = null;
         // Get checksum
         strCheckSumMD5 = CUtils.CalculateChecksumMD5(strFullFilePath);
 
