@@ -15,7 +15,7 @@ namespace Welravia.Web.Utils
         private const string m_signatureZip = "504B0304";
 
         /// <summary>
-        /// First bytes (hex) of each file type; .txt and .csv are checked for text (no NUL byte) instead
+        /// First bytes (hex) of each file type; the text types are checked for no NUL byte instead
         /// </summary>
         private static readonly Dictionary<string, string> m_signatures = new Dictionary<string, string>
         {
@@ -24,11 +24,13 @@ namespace Welravia.Web.Utils
             { ".docx", m_signatureZip }, { ".xlsx", m_signatureZip }, { ".xlsm", m_signatureZip }, { ".pptx", m_signatureZip }
         };
 
+        private static readonly string[] m_textFileExts = { ".txt", ".csv" };
+
         public static bool IsCheckedFileExt(string fileExt)
         {
             string _fileExt = fileExt.ToLowerInvariant();
 
-            return m_signatures.ContainsKey(_fileExt) || _fileExt == ".txt" || _fileExt == ".csv";
+            return m_signatures.ContainsKey(_fileExt) || m_textFileExts.Contains(_fileExt);
         }
 
         /// <summary>
@@ -53,7 +55,7 @@ namespace Welravia.Web.Utils
             {
                 _isValid = BitConverter.ToString(_content.Take(8).ToArray()).Replace("-", "").StartsWith(_signature, StringComparison.Ordinal);
             }
-            else if (_fileExt == ".txt" || _fileExt == ".csv")
+            else if (m_textFileExts.Contains(_fileExt))
             {
                 _isValid = !_content.Contains((byte)0);
             }
