@@ -111,9 +111,16 @@ namespace Welravia.Web.Utils
             if (_range.StartsWith("bytes="))
             {
                 string[] _parts = _range.Substring(6).Split('-');
-                // "-N" asks for the last N bytes
-                _start = (_parts[0] == "") ? Math.Max(_size - CLibraryUtils.ForceLng(_parts[1], 0), 0) : CLibraryUtils.ForceLng(_parts[0], 0);
-                _end = (_parts[0] == "") ? _end : Math.Min(CLibraryUtils.ForceLng(_parts[1], _end), _end);
+                if (_parts[0] == "")
+                {
+                    // "-N" asks for the last N bytes
+                    _start = Math.Max(_size - CLibraryUtils.ForceLng(_parts[1], 0), 0);
+                }
+                else
+                {
+                    _start = CLibraryUtils.ForceLng(_parts[0], 0);
+                    _end = Math.Min(CLibraryUtils.ForceLng(_parts[1], _end), _end);
+                }
 
                 _response.StatusCode = 206;
                 _response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", _start, _end, _size));
